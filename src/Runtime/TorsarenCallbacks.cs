@@ -3,6 +3,23 @@ using Crestron.SimplSharp;
 namespace Torsaren.N40Plus.Runtime
 {
     // Callback delegates for Simpl+ event handlers.
+    public delegate void TorsarenConnectionCallback(
+        ushort connection,
+        ushort authenticated,
+        SimplSharpString adapter,
+        ushort errorCode,
+        SimplSharpString errorMessage);
+
+    public delegate void TorsarenCanvasCallback(
+        SimplSharpString outputId,
+        ushort layoutId,
+        ushort positionId,
+        SimplSharpString streamId,
+        SimplSharpString streamName,
+        SimplSharpString resolution,
+        ushort occupied,
+        ushort live);
+
     public delegate void TorsarenDecoderCallback(
         SimplSharpString sourceId,
         SimplSharpString sourceName,

@@ -109,7 +109,7 @@ namespace Torsaren.N40Plus.Runtime
         /// Built by concatenation; a ushort always prints as a plain integer.
         /// </summary>
         public void RecallPreset(ushort id) { Execute((ushort)DeviceOperation.RecallPreset, "{\"id\":" + id + "}"); }
-        public void SetMode(string mode) { Execute((ushort)DeviceOperation.SetMode, JsonValue.Object().Set("mode", JsonValue.From(mode)).ToString()); }
+        public void SetMode(string mode) { Execute((ushort)DeviceOperation.SetWorkMode, JsonValue.Object().Set("mode", JsonValue.From(mode)).ToString()); }
 
         public void Execute(ushort operation, string argumentsJson)
         {
@@ -542,18 +542,18 @@ namespace Torsaren.N40Plus.Runtime
         {
             return N40PlusAdapter.Verification((DeviceOperation)operation).HasValue ? (ushort)1 : (ushort)0;
         }
-        public void N40Name(string name) { Execute((ushort)DeviceOperation.SetChannelName, JsonValue.Object().Set("name", JsonValue.From(name)).ToString()); }
+        public void N40Name(string name) { Execute((ushort)DeviceOperation.SetHostname, JsonValue.Object().Set("name", JsonValue.From(name)).ToString()); }
         public void N40Identity(string device, string channel, string group)
         {
-            Execute((ushort)DeviceOperation.SetNdiIdentity, JsonValue.Object()
+            Execute((ushort)DeviceOperation.SetNdiHbConfig, JsonValue.Object()
                 .Set("device_name", JsonValue.From(device))
                 .Set("channel_name", JsonValue.From(channel))
                 .Set("device_group", JsonValue.From(group)).ToString());
         }
-        public void N40Quality(ushort value) { Execute((ushort)DeviceOperation.SetNdiQuality, "{\"quality\":" + value + "}"); }
+        public void N40Quality(ushort value) { Execute((ushort)DeviceOperation.ConfigureEncoder, "{\"quality\":" + value + "}"); }
         public void N40Audio(ushort volume, ushort channels, string signal, string level)
         {
-            Execute((ushort)DeviceOperation.SetInputAudioSource, JsonValue.Object()
+            Execute((ushort)DeviceOperation.SetInputAudio, JsonValue.Object()
                 .Set("volume", JsonValue.From((int)volume))
                 .Set("channels", JsonValue.From((int)channels))
                 .Set("signal", JsonValue.From(signal))
@@ -566,16 +566,16 @@ namespace Torsaren.N40Plus.Runtime
         }
         public void N40Save(ushort slot, string name, string url, string group)
         {
-            Execute((ushort)DeviceOperation.SaveSource, JsonValue.Object()
+            Execute((ushort)DeviceOperation.SavePreset, JsonValue.Object()
                 .Set("position", JsonValue.From((int)slot)).Set("name", JsonValue.From(name)).Set("url", JsonValue.From(url)).Set("group", JsonValue.From(group)).ToString());
         }
         public void N40Delete(ushort slot)
         {
-            Execute((ushort)DeviceOperation.ClearWindow, "{\"id\":" + slot + "}");
+            Execute((ushort)DeviceOperation.DeletePreset, "{\"id\":" + slot + "}");
         }
         public void N40Blank(string color)
         {
-            Execute((ushort)DeviceOperation.SetBlank, JsonValue.Object().Set("BlankColor", JsonValue.From(color)).ToString());
+            Execute((ushort)DeviceOperation.SetBlankColor, JsonValue.Object().Set("BlankColor", JsonValue.From(color)).ToString());
         }
         public void N40Output(string resolution, ushort fps100)
         {
@@ -590,7 +590,7 @@ namespace Torsaren.N40Plus.Runtime
         }
         public void N40Ptz(string action, ushort speed, ushort preset)
         {
-            Execute((ushort)DeviceOperation.PtzAction, JsonValue.Object().Set("action", JsonValue.From(action)).Set("speed", JsonValue.From((int)speed)).Set("id", JsonValue.From((int)preset)).ToString());
+            Execute((ushort)DeviceOperation.PtzControl, JsonValue.Object().Set("action", JsonValue.From(action)).Set("speed", JsonValue.From((int)speed)).Set("id", JsonValue.From((int)preset)).ToString());
         }
         public void N40Tally(ushort pgm, ushort pvw)
         {
