@@ -14,6 +14,7 @@ namespace N40PlusConsole
     {
         private static readonly object Gate = new object();
         private static readonly Dictionary<string, string> Shown = new Dictionary<string, string>();
+        private static readonly string[] RowParameters = { "index", "slot", "kind", "channel", "outputId" };
 
         public static void Main()
         {
@@ -33,18 +34,21 @@ namespace N40PlusConsole
         {
             ParameterExpression[] parameters = type.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType, p.Name)).ToArray();
             Expression values = Expression.NewArrayInit(typeof(object), parameters.Select(p => Expression.Convert(p, typeof(object))));
-            Expression call = Expression.Call(typeof(Program).GetMethod("Print", BindingFlags.NonPublic | BindingFlags.Static), Expression.Constant(name), values);
+            int rows = parameters.TakeWhile(p => RowParameters.Contains(p.Name)).Count();
+            Expression call = Expression.Call(typeof(Program).GetMethod("Print", BindingFlags.NonPublic | BindingFlags.Static), Expression.Constant(name), Expression.Constant(rows), values);
             return Expression.Lambda(type, call, parameters).Compile();
         }
 
         /// <summary>
-        /// State callbacks repeat on every state change; a row is printed again only when it
-        /// differs from the last one printed for the same callback and first argument.
+        /// State callbacks repeat on every state change; a line is left out only when the same
+        /// callback last printed exactly that line for the same row. The row is named by the leading
+        /// arguments that number rows (index, slot, kind, channel, outputId); a callback with none
+        /// of those has one row. OperationCallback and DataCallback are printed every time.
         /// </summary>
-        private static void Print(string name, object[] values)
+        private static void Print(string name, int rows, object[] values)
         {
             string line = name + "(" + string.Join(", ", values.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture))) + ")";
-            string key = name + ":" + (values.Length > 0 ? values[0] : "");
+            string key = name + ":" + string.Join(", ", values.Take(rows).Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)));
             lock (Gate)
             {
                 string last;

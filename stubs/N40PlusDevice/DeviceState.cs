@@ -24,7 +24,7 @@ namespace N40PlusDevice {
                 "mode": {"mode":"encoder"},
                 "device": {"device_name":"N40-Plus-01","device_group":"public","channel_name":"Channel 1","quality":100,"ndi_connection":"auto","netprefix":"239.255.0.0","netmask":"255.255.0.0","ttl":1,"serial_number":"N40P-000123"},
                 "audio": {"volume":100,"channels":2,"signal":"hdmi","level":"smpte"},
-                "current": {"name":"","url":"","group":"","protocol":"ndi","online":false,"resolution":"1920x1080","frame_rate":59.94,"codec":"NDI HB","bitrate":90000,"audio_sampling":48000,"audio_channels":2,"status":"playing","warning":""},
+                "current": {"name":"","url":"","group":"","protocol":"ndi","online":false,"resolution":"1920x1080","frame_rate":59.94,"codec":"NDI HB","bitrate":90,"audio_sampling":48000,"audio_channels":2,"status":"playing","warning":""},
                 "output": {"resolution":"1920x1080","frame_rate":60,"colorspace":"auto","level":"smpte","sample_rate":48000,"channels":2,"hdmi_mode":"hdmi","mapping":[],"enable":1,"audio_gain":0},
                 "tally": {"pgm":0,"pvw":0},
                 "discovery": {"enable":false,"servers":[]},
@@ -113,7 +113,7 @@ namespace N40PlusDevice {
         public JsonNode EncoderStatus() {
             return new JsonObject {
                 ["serial_number"] = Copy(_s["device"]["serial_number"]), ["video_signal"] = true, ["source"] = "hdmi", ["resolution"] = "1920x1080", ["frame_rate"] = "59.94",
-                ["codec"] = "NDI HB", ["bitrate"] = 1200 * Quality(), ["connections"] = Encoding() ? 1 : 0, ["status"] = Encoding() ? "running" : "idle"
+                ["codec"] = "NDI HB", ["bitrate"] = 12 * Quality() / 10, ["connections"] = Encoding() ? 1 : 0, ["status"] = Encoding() ? "running" : "idle"
             };
         }
 
