@@ -47,8 +47,9 @@ namespace N40PlusConsole
         /// </summary>
         private static void Print(string name, int rows, object[] values)
         {
-            string line = name + "(" + string.Join(", ", values.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture))) + ")";
-            string key = name + ":" + string.Join(", ", values.Take(rows).Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)));
+            string[] texts = values.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)).ToArray();
+            string line = name + "(" + string.Join(", ", texts) + ")";
+            string key = name + ":" + string.Join(", ", texts.Take(rows));
             lock (Gate)
             {
                 string last;
