@@ -275,6 +275,8 @@ namespace Torsaren.N40Plus.Core {
             JsonValue expected = JsonValue.Parse(requested.ToString());
             // Hostname checks only device_name and prefers "name", matching the override in Build.
             if (op == DeviceOperation.SetHostname) expected = JsonValue.Object().Set("device_name", requested.Get("name").Kind != JsonKind.Null ? requested.Get("name") : requested.Get("device_name"));
+            // The other device settings also send "name" as device_name, so it is expected there.
+            else if ((op == DeviceOperation.ConfigureEncoder || op == DeviceOperation.SetNdiHbConfig) && requested.Get("name").Kind != JsonKind.Null) { expected = JsonValue.Object(); foreach (KeyValuePair<string, JsonValue> member in requested.ObjectValue) if (member.Key != "device_name") expected.Set(member.Key == "name" ? "device_name" : member.Key, member.Value); }
             return expected.ObjectValue.Count > 0 && QsysOperations.Contains(data, expected);
         }
     }

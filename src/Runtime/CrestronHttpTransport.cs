@@ -241,7 +241,7 @@ namespace Torsaren.N40Plus.Runtime {
 
         private void SendHttps(ApiRequest source, TransportCallback callback) {
             HttpsClientRequest request = new HttpsClientRequest();
-            request.Url = new Crestron.SimplSharp.Net.Http.UrlParser(Join(source.Path));
+            request.Url = new Crestron.SimplSharp.Net.Https.UrlParser(Join(source.Path));
             request.RequestType = ParseHttpsMethod(source.Method);
             request.KeepAlive = true;
             if (!string.IsNullOrEmpty(source.Body))
@@ -264,6 +264,9 @@ namespace Torsaren.N40Plus.Runtime {
                     }
                 } catch (Exception ex) {
                     result = ExceptionResponse(ex);
+                } finally {
+                    if (response != null)
+                        response.Dispose();
                 }
                 callback(result);
             });

@@ -91,6 +91,8 @@ namespace Torsaren.N40Plus.Tests
                 rig.Bridge.N40Identity("Studio-A", "Wide", "studio");
                 Assert.True(rig.Op(DeviceOperation.SetNdiHbConfig).Success);
                 Assert.Equal("Wide", rig.Bridge.N40Field((ushort)DeviceOperation.GetDeviceInfo, "channel_name"));
+                rig.Bridge.Execute((ushort)DeviceOperation.SetNdiHbConfig, "{\"name\":\"Studio-B\",\"channel_name\":\"Tight\"}");
+                Assert.True(rig.Op(DeviceOperation.SetNdiHbConfig).Success);
                 rig.Bridge.N40Quality(150);
                 Assert.True(rig.Op(DeviceOperation.ConfigureEncoder).Success);
                 rig.Bridge.Execute((ushort)DeviceOperation.ConfigureEncoder, "{\"ndi_connection\":\"multicast\",\"netprefix\":\"239.1.0.0\",\"netmask\":\"255.255.0.0\",\"ttl\":4}");

@@ -7,6 +7,12 @@ namespace Crestron.SimplSharp.Net.Https {
     public enum HTTPS_CALLBACK_ERROR { COMPLETED = 0, NETWORK_ERROR = 1, TIMEOUT = 2, ABORTED = 3 }
     public delegate void HttpsClientResponseCallback(HttpsClientResponse response, HTTPS_CALLBACK_ERROR error);
 
+    public sealed class UrlParser {
+        private readonly string _url;
+        public UrlParser(string url) { _url = url ?? string.Empty; }
+        public override string ToString() => _url;
+    }
+
     public sealed class HttpsClientRequest {
         public UrlParser Url { get; set; }
         public RequestType RequestType { get; set; }
