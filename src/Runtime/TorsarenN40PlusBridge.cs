@@ -1067,12 +1067,12 @@ namespace Torsaren.N40Plus.Runtime
             if (_bridge.Session == null || string.IsNullOrEmpty(name)) return string.Empty;
             CanonicalState state = _bridge.Session.State;
             JsonValue q = state.Qsys ?? JsonValue.Object(), input = q.Get("capture"), inputAudio = q.Get("inputAudio"), runtime = q.Get("deviceRuntime");
-            string key = name.ToLowerInvariant(), score = string.Empty;
+            string key = name.ToLowerInvariant(), feedback = string.Empty;
             // These two realtime keys are answered before any suppression or signal checks, so
             // they report even without input.
             if (key == "realtimefresh") return _bridge.Session.RealtimeFresh ? "1" : "0";
             if (key == "realtimestatus") return Safe(_bridge.Session.RealtimeStatus);
-            if (SuppressBusinessMeasurement(q, key)) return string.Empty;
+            if (SuppressEncodingMeasurement(q, key)) return string.Empty;
             // Input resolution, color format and depth are blanked before the realtime lookup, so
             // a stale live value cannot show through while the cached capture reports no signal.
             if ((key == "inputresolution" || key == "inputcolorformat") &&
@@ -1087,38 +1087,38 @@ namespace Torsaren.N40Plus.Runtime
             // Prefixes are stripped before dispatch: "netcodec" becomes "codec", "hbchannel"
             // becomes "channel" for the hb branch, and "decodename" becomes "name". The key is
             // lowercased first, so names match regardless of case.
-            if (key.StartsWith("net", StringComparison.Ordinal)) score = NetFeedback(q, key.Substring(3));
-            else if (key.StartsWith("hb", StringComparison.Ordinal) || key.StartsWith("hx", StringComparison.Ordinal)) score = BusinessFeedback(state, key.Substring(0, 2), key.Substring(2));
-            else if (key.StartsWith("decode", StringComparison.Ordinal)) score = DecoderFeedback(q.Get("decoder"), key.Substring(6));
+            if (key.StartsWith("net", StringComparison.Ordinal)) feedback = NetFeedback(q, key.Substring(3));
+            else if (key.StartsWith("hb", StringComparison.Ordinal) || key.StartsWith("hx", StringComparison.Ordinal)) feedback = EncodingFeedback(state, key.Substring(0, 2), key.Substring(2));
+            else if (key.StartsWith("decode", StringComparison.Ordinal)) feedback = DecoderFeedback(q.Get("decoder"), key.Substring(6));
             else switch (key)
             {
-                case "encodingmode": score = FirstTelemetry(q.Get("encodingMode"), "encode_mode", "select"); break;
-                case "inputsignal": score = BooleanText(FirstNode(input, "video_signal", "signal", "input_signal")); break;
-                case "inputresolution": score = SuppressWithoutSignal(input, Resolution(input, true)); break;
-                case "inputframerate": score = SuppressWithoutSignal(input, FirstTelemetry(input, "real_fr", "src_frame_rate", "frame_rate", "framerate")); break;
-                case "inputsource": score = FirstTelemetry(input, "source", "video_source"); break;
-                case "inputcolorformat": score = SuppressWithoutSignal(input, FirstTelemetry(input, "color_format", "color_sampling")); break;
-                case "inputcolordepth": score = SuppressWithoutSignal(input, FirstTelemetry(input, "color_depth")); break;
-                case "inputcolorspace": score = SuppressWithoutSignal(input, FirstTelemetry(input, "color_space")); break;
-                case "inputaspectratio": score = SuppressWithoutSignal(input, FirstTelemetry(input, "aspect_ratio")); break;
-                case "inputscan": score = SuppressWithoutSignal(input, FlagLabel(input.Get("interlaced"), "Interlaced", "Progressive")); break;
-                case "inputhdr": score = SuppressWithoutSignal(input, FlagLabel(input.Get("hdr_status"), "HDR", "SDR")); break;
-                case "inputaudiosource": score = FirstTelemetry(inputAudio, "source", "signal"); break;
-                case "inputaudiosamplerate": score = FirstTelemetry(inputAudio, "samplerate", "audio_sampling"); if (score.Length == 0) score = FirstTelemetry(input, "audio_sampling", "sample_rate"); break;
-                case "inputaudiochannels": score = FirstTelemetry(inputAudio, "channels", "audio_channels"); if (score.Length == 0) score = FirstTelemetry(input, "audio_channels"); break;
-                case "inputaudiogain": score = FirstTelemetry(inputAudio, "volume", "gain"); break;
-                case "cpupercent": score = FirstTelemetry(runtime, "cpu.percent", "cpu.precent", "cpu.usage", "cpu_payload", "cpu_usage", "cpu"); break;
-                case "memorypercent": score = FirstTelemetry(runtime, "mem.percent", "mem.precent", "memory.percent", "memory.precent", "memory.usage", "memory_usage", "memory_percent", "mem_percent");
+                case "encodingmode": feedback = FirstTelemetry(q.Get("encodingMode"), "encode_mode", "select"); break;
+                case "inputsignal": feedback = BooleanText(FirstNode(input, "video_signal", "signal", "input_signal")); break;
+                case "inputresolution": feedback = SuppressWithoutSignal(input, Resolution(input, true)); break;
+                case "inputframerate": feedback = SuppressWithoutSignal(input, FirstTelemetry(input, "real_fr", "src_frame_rate", "frame_rate", "framerate")); break;
+                case "inputsource": feedback = FirstTelemetry(input, "source", "video_source"); break;
+                case "inputcolorformat": feedback = SuppressWithoutSignal(input, FirstTelemetry(input, "color_format", "color_sampling")); break;
+                case "inputcolordepth": feedback = SuppressWithoutSignal(input, FirstTelemetry(input, "color_depth")); break;
+                case "inputcolorspace": feedback = SuppressWithoutSignal(input, FirstTelemetry(input, "color_space")); break;
+                case "inputaspectratio": feedback = SuppressWithoutSignal(input, FirstTelemetry(input, "aspect_ratio")); break;
+                case "inputscan": feedback = SuppressWithoutSignal(input, FlagLabel(input.Get("interlaced"), "Interlaced", "Progressive")); break;
+                case "inputhdr": feedback = SuppressWithoutSignal(input, FlagLabel(input.Get("hdr_status"), "HDR", "SDR")); break;
+                case "inputaudiosource": feedback = FirstTelemetry(inputAudio, "source", "signal"); break;
+                case "inputaudiosamplerate": feedback = FirstTelemetry(inputAudio, "samplerate", "audio_sampling"); if (feedback.Length == 0) feedback = FirstTelemetry(input, "audio_sampling", "sample_rate"); break;
+                case "inputaudiochannels": feedback = FirstTelemetry(inputAudio, "channels", "audio_channels"); if (feedback.Length == 0) feedback = FirstTelemetry(input, "audio_channels"); break;
+                case "inputaudiogain": feedback = FirstTelemetry(inputAudio, "volume", "gain"); break;
+                case "cpupercent": feedback = FirstTelemetry(runtime, "cpu.percent", "cpu.precent", "cpu.usage", "cpu_payload", "cpu_usage", "cpu"); break;
+                case "memorypercent": feedback = FirstTelemetry(runtime, "mem.percent", "mem.precent", "memory.percent", "memory.precent", "memory.usage", "memory_usage", "memory_percent", "mem_percent");
                     // Memory fallback when no percentage field exists. Example: mem_used 512 and
                     // mem_total 2048 give "25". A total of zero or less yields no value.
-                    double used, total; if (score.Length == 0 && TelemetryNumber(runtime.Get("mem_used"), out used) && TelemetryNumber(runtime.Get("mem_total"), out total) && total > 0)
-                        score = (used / total * 100).ToString("G15", System.Globalization.CultureInfo.InvariantCulture); break;
-                case "temperature": score = FirstTelemetry(runtime, "cpu_temperature", "cpuTemperature", "cpu_temp", "system_temperature", "systemTemperature", "temperature.value", "temperature"); break;
-                case "uptimeseconds": score = FirstTelemetry(runtime, "uptime.uptime", "persisTime.uptime", "persisTime", "persis", "uptime", "uptime_seconds"); break;
-                case "outputgain": score = FirstTelemetry(Torsaren.N40Plus.Core.QsysProjection.Window(q.Get("decoder")), "output_audio_gain", "gain");
+                    double used, total; if (feedback.Length == 0 && TelemetryNumber(runtime.Get("mem_used"), out used) && TelemetryNumber(runtime.Get("mem_total"), out total) && total > 0)
+                        feedback = (used / total * 100).ToString("G15", System.Globalization.CultureInfo.InvariantCulture); break;
+                case "temperature": feedback = FirstTelemetry(runtime, "cpu_temperature", "cpuTemperature", "cpu_temp", "system_temperature", "systemTemperature", "temperature.value", "temperature"); break;
+                case "uptimeseconds": feedback = FirstTelemetry(runtime, "uptime.uptime", "persisTime.uptime", "persisTime", "persis", "uptime", "uptime_seconds"); break;
+                case "outputgain": feedback = FirstTelemetry(Torsaren.N40Plus.Core.QsysProjection.Window(q.Get("decoder")), "output_audio_gain", "gain");
                     break;
             }
-            return Safe(score);
+            return Safe(feedback);
         }
 
         /// <summary>
@@ -1126,11 +1126,11 @@ namespace Torsaren.N40Plus.Runtime
         /// audio bitrate tails count as measurements; "resolution" is hidden only on an explicit
         /// no-signal. Every other key passes through unchanged.
         /// </summary>
-        private static bool SuppressBusinessMeasurement(JsonValue q, string key)
+        private static bool SuppressEncodingMeasurement(JsonValue q, string key)
         {
-            string business = key.StartsWith("hb", StringComparison.Ordinal) ? "hb" : key.StartsWith("hx", StringComparison.Ordinal) ? "hx" : key.StartsWith("net", StringComparison.Ordinal) ? "net" : string.Empty;
-            if (business.Length == 0) return false;
-            string tail = key.Substring(business.Length);
+            string encoding = key.StartsWith("hb", StringComparison.Ordinal) ? "hb" : key.StartsWith("hx", StringComparison.Ordinal) ? "hx" : key.StartsWith("net", StringComparison.Ordinal) ? "net" : string.Empty;
+            if (encoding.Length == 0) return false;
+            string tail = key.Substring(encoding.Length);
             bool measurement = tail == "bitratebps" || tail == "connections" || tail == "audiobitratebps";
             if (!measurement && tail != "resolution") return false;
             // An unknown signal state (empty text) does not suppress; only an explicit "0" does.
@@ -1140,14 +1140,14 @@ namespace Torsaren.N40Plus.Runtime
             // Measurements are hidden when the reported encoding mode excludes this branch. Net
             // needs "net" in the mode. hb accepts "hb", "0" or "2", and hx accepts "hx", "1" or
             // "2". An empty mode suppresses nothing here.
-            if (business == "net" && mode.Length > 0 && mode.IndexOf("net", StringComparison.Ordinal) < 0) return true;
-            if (business != "net" && mode.Length > 0 && !(business == "hb" ?
+            if (encoding == "net" && mode.Length > 0 && mode.IndexOf("net", StringComparison.Ordinal) < 0) return true;
+            if (encoding != "net" && mode.Length > 0 && !(encoding == "hb" ?
                 mode.IndexOf("hb", StringComparison.Ordinal) >= 0 || mode == "0" || mode == "2" :
                 mode.IndexOf("hx", StringComparison.Ordinal) >= 0 || mode == "1" || mode == "2")) return true;
-            JsonValue encoder = q.Get(business == "net" ? "net" : business + "Encoder");
+            JsonValue encoder = q.Get(encoding == "net" ? "net" : encoding + "Encoder");
             // When a streams array exists, net figures show only if at least one stream is both
             // enabled and running. An empty array therefore suppresses them.
-            if (business == "net" && q.Get("streams").Kind == JsonKind.Array)
+            if (encoding == "net" && q.Get("streams").Kind == JsonKind.Array)
             {
                 foreach (JsonValue stream in q.Get("streams").ArrayValue)
                     if (BooleanText(stream.Get("enable")) == "1" && Running(stream.Get("status"))) return false;
@@ -1197,13 +1197,13 @@ namespace Torsaren.N40Plus.Runtime
         private static string RealtimeFeedback(JsonValue live, string key)
         {
             if (live.Kind != JsonKind.Object) return string.Empty;
-            string business = key.StartsWith("hb", StringComparison.Ordinal) ? "hb" : key.StartsWith("hx", StringComparison.Ordinal) ? "hx" : key.StartsWith("net", StringComparison.Ordinal) ? "net" : string.Empty;
-            if (business.Length > 0)
+            string encoding = key.StartsWith("hb", StringComparison.Ordinal) ? "hb" : key.StartsWith("hx", StringComparison.Ordinal) ? "hx" : key.StartsWith("net", StringComparison.Ordinal) ? "net" : string.Empty;
+            if (encoding.Length > 0)
             {
-                string field = key.Substring(business.Length);
+                string field = key.Substring(encoding.Length);
                 // hb audio is read from the "pcm" entry, while hx and net read "aac". The audio
                 // codec label is inferred solely from whether that entry is an object.
-                JsonValue video = live.Get("video_encode").Get(business), audio = live.Get("audio_encode").Get(business == "hb" ? "pcm" : "aac");
+                JsonValue video = live.Get("video_encode").Get(encoding), audio = live.Get("audio_encode").Get(encoding == "hb" ? "pcm" : "aac");
                 switch (field)
                 {
                     case "bitratebps": return FirstTelemetry(video, "bitrate_bps");
@@ -1215,7 +1215,7 @@ namespace Torsaren.N40Plus.Runtime
                     case "audiobitratebps": return FirstTelemetry(audio, "bitrate_bps");
                     case "audiosamplerate": return FirstTelemetry(audio, "samplerate", "sample_rate");
                     case "audiochannels": return FirstTelemetry(audio, "channels");
-                    case "audiocodec": return audio.Kind == JsonKind.Object ? (business == "hb" ? "PCM" : "AAC") : string.Empty;
+                    case "audiocodec": return audio.Kind == JsonKind.Object ? (encoding == "hb" ? "PCM" : "AAC") : string.Empty;
                 }
             }
             switch (key)
@@ -1263,9 +1263,9 @@ namespace Torsaren.N40Plus.Runtime
             return JsonValue.Null();
         }
 
-        private static string BusinessFeedback(CanonicalState state, string business, string field)
+        private static string EncodingFeedback(CanonicalState state, string encoding, string field)
         {
-            JsonValue q = state.Qsys, configuration = q.Get(business), encoder = q.Get(business + "Encoder"), status = q.Get(business + "Status");
+            JsonValue q = state.Qsys, configuration = q.Get(encoding), encoder = q.Get(encoding + "Encoder"), status = q.Get(encoding + "Status");
             if (field == "channel") return FirstTelemetry(configuration, "channel_name", "name");
             if (field == "group") return FirstTelemetry(configuration, "group", "device_group");
             if (field == "connection") return FirstTelemetry(configuration, "connection", "ndi_connection");
@@ -1278,7 +1278,7 @@ namespace Torsaren.N40Plus.Runtime
                 string version = FirstTelemetry(encoder, "mode_version", "mode");
                 // The version-to-codec mapping applies only to hx; hb returns whatever codec text
                 // was found, possibly empty.
-                if (codec.Length == 0 && business == "hx") codec = version == "1" ? "H.264" : version == "2" ? "H.265" : string.Empty;
+                if (codec.Length == 0 && encoding == "hx") codec = version == "1" ? "H.264" : version == "2" ? "H.265" : string.Empty;
                 return codec;
             }
             if (field == "bitratebps" || field == "connections")
@@ -1286,7 +1286,7 @@ namespace Torsaren.N40Plus.Runtime
                 string mode = FirstTelemetry(q.Get("encodingMode"), "encode_mode", "select");
                 // Same mode rule as the suppression check: hb needs "hb", "0" or "2", and hx needs
                 // "hx", "1" or "2". Here an empty mode also returns nothing.
-                if (!(business == "hb" ? mode.IndexOf("hb", StringComparison.Ordinal) >= 0 || mode == "0" || mode == "2"
+                if (!(encoding == "hb" ? mode.IndexOf("hb", StringComparison.Ordinal) >= 0 || mode == "0" || mode == "2"
                     : mode.IndexOf("hx", StringComparison.Ordinal) >= 0 || mode == "1" || mode == "2")) return string.Empty;
                 if (BooleanText(FirstNode(q.Get("capture"), "video_signal", "signal", "input_signal")) == "0") return string.Empty;
                 if (field == "connections") return FirstTelemetry(status, "connections", "connection_count", "connection_num");
