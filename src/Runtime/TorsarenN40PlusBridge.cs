@@ -845,10 +845,10 @@ namespace Torsaren.N40Plus.Runtime
             // N5N6 devices take "quality" on the NDI identity operations. Every other family, and
             // the no-session case, takes "target_bitrate" on the N60 encoder operations, and
             // Execute then reports an absent session.
-            bool x6 = _bridge.Session != null && _bridge.Session.State.Adapter == AdapterFamily.N5N6;
-            ushort operation = x6 ? (ushort)(hx != 0 ? DeviceOperation.SetNdiHXIdentity : DeviceOperation.SetNdiIdentity)
+            bool n5n6 = _bridge.Session != null && _bridge.Session.State.Adapter == AdapterFamily.N5N6;
+            ushort operation = n5n6 ? (ushort)(hx != 0 ? DeviceOperation.SetNdiHXIdentity : DeviceOperation.SetNdiIdentity)
                 : (ushort)(hx != 0 ? DeviceOperation.SetN60HXVideoEncoder : DeviceOperation.SetN60VideoEncoder);
-            SetScalarControl(operation, x6 ? "quality" : "target_bitrate", value, false, false);
+            SetScalarControl(operation, n5n6 ? "quality" : "target_bitrate", value, false, false);
         }
         public void SetN60VideoField(ushort hx, string field, string value)
         {
