@@ -109,7 +109,7 @@ namespace Torsaren.N40Plus.Runtime {
             /// Disposal is queued to the thread pool and its errors are swallowed, so Fail can run
             /// inside the socket's own callbacks without disposing the socket inline.
             /// </summary>
-            private static void Retire(WebSocketClient socket) { System.Threading.ThreadPool.QueueUserWorkItem(delegate { try { socket.Dispose(); } catch { } }); }
+            private static void Retire(WebSocketClient socket) { ThreadPool.QueueUserWorkItem(delegate { try { socket.Dispose(); } catch { } }); }
             /// <summary>
             /// Once stopped, every callback, timer and retry becomes a no-op, and this client is
             /// never restarted.

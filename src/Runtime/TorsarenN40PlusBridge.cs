@@ -411,7 +411,7 @@ namespace Torsaren.N40Plus.Runtime
         /// Computed as an int so page 1 stays at 1 instead of wrapping below zero.
         /// </summary>
         public void PreviousMultiviewPage(ushort kind)
-        { if (kind >= 1 && kind <= 3) SetMultiviewPage(kind, Word(Math.Max(1, (int)_listPages[kind - 1] - 1))); }
+        { if (kind >= 1 && kind <= 3) SetMultiviewPage(kind, Word(Math.Max(1, _listPages[kind - 1] - 1))); }
 
         /// <summary>Select the output and position that the canvas and Take actions address.</summary>
         public void SetCanvasTarget(string outputId, ushort positionId)
@@ -429,15 +429,15 @@ namespace Torsaren.N40Plus.Runtime
 
         private JsonValue CanvasTarget()
         {
-            return JsonValue.Object().Set("output_id", JsonValue.From(_canvasOutput)).Set("pos_id", JsonValue.From((int)_canvasPosition));
+            return JsonValue.Object().Set("output_id", JsonValue.From(_canvasOutput)).Set("pos_id", JsonValue.From(_canvasPosition));
         }
 
         public void TakeSource(string streamId)
         { Execute((ushort)DeviceOperation.SelectSource, CanvasTarget().Set("stream_id", JsonValue.From(streamId)).ToString()); }
         public void TakePreview(ushort previewId)
-        { Execute((ushort)DeviceOperation.SetOutputPosPreview, CanvasTarget().Set("preview_id", JsonValue.From((int)previewId)).ToString()); }
+        { Execute((ushort)DeviceOperation.SetOutputPosPreview, CanvasTarget().Set("preview_id", JsonValue.From(previewId)).ToString()); }
         public void ApplyLayout(ushort layoutId)
-        { Execute((ushort)DeviceOperation.SetOutputPosLayout, CanvasTarget().Set("layout_id", JsonValue.From((int)layoutId)).ToString()); }
+        { Execute((ushort)DeviceOperation.SetOutputPosLayout, CanvasTarget().Set("layout_id", JsonValue.From(layoutId)).ToString()); }
         public void ClearCanvasWindow()
         { Execute((ushort)DeviceOperation.ClearOutputPos, CanvasTarget().ToString()); }
         public void AddSourceToPreview(string streamId)
@@ -449,7 +449,7 @@ namespace Torsaren.N40Plus.Runtime
         public void RemovePreviewEntry(ushort previewId)
         {
             Execute((ushort)DeviceOperation.RemovePreview,
-                JsonValue.Object().Set("preview_id", JsonValue.From((int)previewId)).ToString());
+                JsonValue.Object().Set("preview_id", JsonValue.From(previewId)).ToString());
         }
 
         /// <summary>Resolves a loaded positive-list row through the canonical list-specific action.</summary>
@@ -492,7 +492,7 @@ namespace Torsaren.N40Plus.Runtime
                 int pageCount = Math.Max(1, (rows.ArrayValue.Count + 9) / 10);
                 // The stored page is pulled back to the last page that has rows, so a page stepped
                 // past the data snaps back on the next publish.
-                _listPages[kind - 1] = Word(Math.Min((int)_listPages[kind - 1], pageCount));
+                _listPages[kind - 1] = Word(Math.Min(_listPages[kind - 1], pageCount));
                 if (ListPageCallback != null) ListPageCallback((ushort)kind, _listPages[kind - 1], Word(pageCount), Word(rows.ArrayValue.Count));
                 if (ListRowCallback != null) for (int slot = 1; slot <= 10; slot++)
                 {
@@ -554,8 +554,8 @@ namespace Torsaren.N40Plus.Runtime
         public void N40Audio(ushort volume, ushort channels, string signal, string level)
         {
             Execute((ushort)DeviceOperation.SetInputAudio, JsonValue.Object()
-                .Set("volume", JsonValue.From((int)volume))
-                .Set("channels", JsonValue.From((int)channels))
+                .Set("volume", JsonValue.From(volume))
+                .Set("channels", JsonValue.From(channels))
                 .Set("signal", JsonValue.From(signal))
                 .Set("level", JsonValue.From(level)).ToString());
         }
@@ -567,7 +567,7 @@ namespace Torsaren.N40Plus.Runtime
         public void N40Save(ushort slot, string name, string url, string group)
         {
             Execute((ushort)DeviceOperation.SavePreset, JsonValue.Object()
-                .Set("position", JsonValue.From((int)slot)).Set("name", JsonValue.From(name)).Set("url", JsonValue.From(url)).Set("group", JsonValue.From(group)).ToString());
+                .Set("position", JsonValue.From(slot)).Set("name", JsonValue.From(name)).Set("url", JsonValue.From(url)).Set("group", JsonValue.From(group)).ToString());
         }
         public void N40Delete(ushort slot)
         {
@@ -590,7 +590,7 @@ namespace Torsaren.N40Plus.Runtime
         }
         public void N40Ptz(string action, ushort speed, ushort preset)
         {
-            Execute((ushort)DeviceOperation.PtzControl, JsonValue.Object().Set("action", JsonValue.From(action)).Set("speed", JsonValue.From((int)speed)).Set("id", JsonValue.From((int)preset)).ToString());
+            Execute((ushort)DeviceOperation.PtzControl, JsonValue.Object().Set("action", JsonValue.From(action)).Set("speed", JsonValue.From(speed)).Set("id", JsonValue.From(preset)).ToString());
         }
         public void N40Tally(ushort pgm, ushort pvw)
         {
@@ -887,7 +887,7 @@ namespace Torsaren.N40Plus.Runtime
             for (int index = 0; index < channels.Length; index++) {
                 // Output channels are numbered 1 to 8 in argument order; each source channel is
                 // sent as given.
-                mapping.ArrayValue.Add(JsonValue.Object().Set("output_channel", JsonValue.From(index + 1)).Set("source_channel", JsonValue.From((int)channels[index])));
+                mapping.ArrayValue.Add(JsonValue.Object().Set("output_channel", JsonValue.From(index + 1)).Set("source_channel", JsonValue.From(channels[index])));
             }
             Execute((ushort)DeviceOperation.SetOutputAudio, JsonValue.Object().Set("hdmi_channels_mapping", mapping).ToString());
         }
@@ -902,8 +902,8 @@ namespace Torsaren.N40Plus.Runtime
             // Deep copy through text so the cached mapping in state is not modified. Only the
             // first two entries are replaced, and the other six are resent as read.
             JsonValue mutable = JsonValue.Parse(source.ToString());
-            mutable.ArrayValue[0].Set("source_channel", JsonValue.From((int)left));
-            mutable.ArrayValue[1].Set("source_channel", JsonValue.From((int)right));
+            mutable.ArrayValue[0].Set("source_channel", JsonValue.From(left));
+            mutable.ArrayValue[1].Set("source_channel", JsonValue.From(right));
             Execute((ushort)DeviceOperation.SetOutputAudio, JsonValue.Object().Set("line_out_channels_mapping", mutable).ToString());
         }
         public void SetN6AudioField(string field, string value)
@@ -977,7 +977,7 @@ namespace Torsaren.N40Plus.Runtime
 
         /// <summary>Apply a layout for the given number of channels.</summary>
         public void CubeSetLayout(ushort count)
-        { Execute((ushort)DeviceOperation.SetOutputPosLayout, JsonValue.Object().Set("count", JsonValue.From((int)count)).ToString()); }
+        { Execute((ushort)DeviceOperation.SetOutputPosLayout, JsonValue.Object().Set("count", JsonValue.From(count)).ToString()); }
         public void CubeRefreshRecord()
         { Execute((ushort)DeviceOperation.RefreshRecordStatus, "{}"); Execute((ushort)DeviceOperation.RecordStorage, "{}"); }
         public void CubeRecordAll(ushort start)
@@ -1027,7 +1027,7 @@ namespace Torsaren.N40Plus.Runtime
             bool status = ready && r.StatusValid, channels = ready && r.ChannelsValid;
             if (CubeRecordCallback != null)
                 CubeRecordCallback(Flag(status), Flag(status && s.Record.Recording), Flag(status && r.Saving),
-                    Flag(channels), channels ? Word(r.ChannelCount) : (ushort)0, ready && r.Mode >= 0 ? Word(r.Mode) : (ushort)65535);
+                    Flag(channels), channels ? Word(r.ChannelCount) : (ushort)0, ready && r.Mode >= 0 ? Word(r.Mode) : ushort.MaxValue);
             if (CubeChannelCallback != null)
                 for (int i = 0; i < 9; i++)
                 {
@@ -1115,7 +1115,7 @@ namespace Torsaren.N40Plus.Runtime
                         feedback = (used / total * 100).ToString("G15", System.Globalization.CultureInfo.InvariantCulture); break;
                 case "temperature": feedback = FirstTelemetry(runtime, "cpu_temperature", "cpuTemperature", "cpu_temp", "system_temperature", "systemTemperature", "temperature.value", "temperature"); break;
                 case "uptimeseconds": feedback = FirstTelemetry(runtime, "uptime.uptime", "persisTime.uptime", "persisTime", "persis", "uptime", "uptime_seconds"); break;
-                case "outputgain": feedback = FirstTelemetry(Torsaren.N40Plus.Core.QsysProjection.Window(q.Get("decoder")), "output_audio_gain", "gain");
+                case "outputgain": feedback = FirstTelemetry(QsysProjection.Window(q.Get("decoder")), "output_audio_gain", "gain");
                     break;
             }
             return Safe(feedback);
@@ -1319,7 +1319,7 @@ namespace Torsaren.N40Plus.Runtime
         }
         private static string DecoderFeedback(JsonValue data, string field)
         {
-            JsonValue current = Torsaren.N40Plus.Core.QsysProjection.DecoderSource(data);
+            JsonValue current = QsysProjection.DecoderSource(data);
             switch (field)
             {
                 case "name": return FirstTelemetry(current, "stream_name", "source_name", "name", "channel_name");
